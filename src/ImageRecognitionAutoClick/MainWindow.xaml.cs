@@ -1145,7 +1145,7 @@ namespace 图灵点击器
         /// <summary>
         /// 评估时间调度条件（简化版，仅用于调度检查）
         /// </summary>
-        private static bool EvaluateTimeConditionForSchedule(ImageItem item)
+        internal static bool EvaluateTimeConditionForSchedule(ImageItem item)
         {
             if (item == null) return false;
 

@@ -852,7 +852,7 @@ namespace 图灵点击器
                         _item.KeyDelay = keyDelay;
 
                     string focusTag = EditSendKeysFocusModeComboBox.SelectedItem is ComboBoxItem focusItem ? focusItem.Tag.ToString() : "";
-                    _item.KeysFocusMode = focusTag == "DesktopGlobal" ? SendKeysFocusMode.DesktopGlobal : SendKeysFocusMode.WindowTitle;
+                    _item.KeysFocusMode = focusTag == "DesktopGlobal" ? SendKeysFocusMode.DesktopGlobal : SendKeysFocusMode.WindowFocus;
 
                     string inputTypeTag = EditSendKeysInputTypeComboBox.SelectedItem is ComboBoxItem inputTypeItem ? inputTypeItem.Tag.ToString() : "";
                     _item.KeysInputType = (inputTypeTag == "SpecialKeys") ? SendKeysInputType.SpecialKeys : SendKeysInputType.PlainText;

@@ -1,3 +1,5 @@
+using System;
+
 namespace 图灵点击器
 {
     public enum AppProcessWindowStyle
@@ -99,6 +101,7 @@ namespace 图灵点击器
         Success = 0,
         Failed = 1,
         Skipped = 2,
+        Warning = 3,
     }
 
     public enum StrategyScheduleType
@@ -109,5 +112,34 @@ namespace 图灵点击器
         Monthly = 3,
         Yearly = 4,
         Repeat = 5,
+    }
+
+    [Flags]
+    public enum WeekDays
+    {
+        None = 0,
+        Monday = 1,
+        Tuesday = 2,
+        Wednesday = 4,
+        Thursday = 8,
+        Friday = 16,
+        Saturday = 32,
+        Sunday = 64,
+        Weekdays = Monday | Tuesday | Wednesday | Thursday | Friday,
+        Weekend = Saturday | Sunday,
+        EveryDay = Weekdays | Weekend,
+    }
+
+    public static class WeekDaysExtensions
+    {
+        public static WeekDays FromDayOfWeek(DayOfWeek dayOfWeek)
+        {
+            return dayOfWeek == DayOfWeek.Sunday ? WeekDays.Sunday : (WeekDays)(1 << ((int)dayOfWeek - 1));
+        }
+
+        public static bool Contains(this WeekDays days, DayOfWeek dayOfWeek)
+        {
+            return (days & FromDayOfWeek(dayOfWeek)) != 0;
+        }
     }
 }
