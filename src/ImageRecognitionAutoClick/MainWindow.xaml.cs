@@ -1660,7 +1660,6 @@ namespace 图灵点击器
                                                 itemData.WaitTime,
                                                 itemData.ClickType
                                             );
-                                            loadedCount++;
                                         }
                                         else
                                         {

@@ -44,6 +44,7 @@ namespace 图灵点击器
                     mainWindow.ShowInTaskbar = false;
                 };
                 MainWindow = mainWindow;
+                mainWindow.Show();
             }
             else
             {

@@ -791,7 +791,7 @@ namespace 图灵点击器
                     case ItemType.EndIf: return "条件结束";
                     case ItemType.SetVariable: return "设置变量";
                     case ItemType.GetVariable: return "读取变量";
-                    case ItemType.LoopUntilFound: return "循环直找到";
+                    case ItemType.LoopUntilFound: return "循环直到找到";
                     case ItemType.TimeoutJump: return "超时跳转";
                     case ItemType.ExecuteFile: return "执行文件";
                     case ItemType.OpenUrl: return "打开网址";
