@@ -1209,7 +1209,7 @@ namespace 图灵点击器
         /// <summary>
         /// 判断条件类型是否为时间调度条件
         /// </summary>
-        private static bool IsTimeBasedCondition(ConditionType conditionType)
+        internal static bool IsTimeBasedCondition(ConditionType conditionType)
         {
             return conditionType == ConditionType.DateEquals ||
                    conditionType == ConditionType.TimeRange ||

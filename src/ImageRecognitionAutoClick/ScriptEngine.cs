@@ -465,10 +465,11 @@ namespace 图灵点击器
         {
             var (elseIndex, endIfIndex) = FindConditionBlock(index);
             bool result = false;
+            bool timeBased = MainWindow.IsTimeBasedCondition(item.ConditionType); // 时间条件的执行次数由定时调度把关
 
-            if (item.ExecuteMode == ConditionExecuteMode.OncePerDay && item.LastExecuteDate.Date == DateTime.Today)
+            if (!timeBased && item.ExecuteMode == ConditionExecuteMode.OncePerDay && item.LastExecuteDate.Date == DateTime.Today)
                 SetStep(StepStatus.Skipped, "今天已执行过");
-            else if (item.ExecuteMode == ConditionExecuteMode.OnceOnly && item.HasExecutedOnce)
+            else if (!timeBased && item.ExecuteMode == ConditionExecuteMode.OnceOnly && item.HasExecutedOnce)
                 SetStep(StepStatus.Skipped, "已执行过一次");
             else
             {
