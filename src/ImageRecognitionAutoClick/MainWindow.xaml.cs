@@ -204,6 +204,7 @@ namespace 图灵点击器
                 return false;
             }
 
+            bool oldAutoRunEnabled = IsAutoRunEnabled;
             try
             {
                 // 保存当前列表状态
@@ -212,14 +213,33 @@ namespace 图灵点击器
                 {
                     oldList.Add(item);
                 }
-                bool oldAutoRunEnabled = IsAutoRunEnabled;
+                string? oldListFilePath = _currentListFilePath;
+                string? oldScriptName = _currentScriptName;
+                double oldThreshold = _threshold;
+                string oldHotkey = _customHotkey;
+                string oldScreenshotHotkey = _screenshotHotkey;
+
+                // 恢复执行前的列表文件路径、脚本名、阈值和快捷键
+                void RestoreListSettings()
+                {
+                    _currentListFilePath = oldListFilePath;
+                    _currentScriptName = oldScriptName;
+                    _threshold = oldThreshold;
+                    _customHotkey = oldHotkey;
+                    _screenshotHotkey = oldScreenshotHotkey;
+                    UpdateWindowTitle();
+                    RegisterGlobalHotkeys();
+                    _scriptEngine?.UpdateThreshold(_threshold);
+                }
 
                 // 临时禁用UI自动运行事件，防止未知情况
                 IsAutoRunEnabled = false;
 
                 // 从文件加载脚本（内部会替换 _imageList 的内容并更新 UI）
+                // 先移出当前项目：加载失败时列表为空而不会执行当前列表，当前项目也不会被释放
                 await Dispatcher.InvokeAsync(() =>
                 {
+                    _imageList.Clear();
                     LoadImageList(absoluteScriptPath, true);
                 });
 
@@ -235,6 +255,7 @@ namespace 图灵点击器
                         }
                         UpdateIndexes();
                         RefreshDataGridDisplay();
+                        RestoreListSettings();
                     });
                     return false;
                 }
@@ -277,9 +298,9 @@ namespace 图灵点击器
                     RefreshDataGridDisplay();
                     if (_scriptEngine != null)
                         _scriptEngine.RefreshImageList(_imageList);
+                    RestoreListSettings();
                 });
 
-                IsAutoRunEnabled = oldAutoRunEnabled;
                 return true;
             }
             catch (Exception ex)
@@ -289,6 +310,7 @@ namespace 图灵点击器
             }
             finally
             {
+                IsAutoRunEnabled = oldAutoRunEnabled;
                 IsScriptRunningFromFile = false;
             }
         }
@@ -894,6 +916,9 @@ namespace 图灵点击器
                     
                     if (settings != null)
                     {
+                        // 设置中保存的是相对程序目录的路径，先转换为绝对路径（不存在则为空）
+                        settings.LastListFilePath = PathHelper.ToAbsolutePath(settings.LastListFilePath);
+                        settings.DefaultListFilePath = PathHelper.ToAbsolutePath(settings.DefaultListFilePath);
                         // 优先加载上次保存的列表文件
                         if (!string.IsNullOrEmpty(settings.LastListFilePath) && File.Exists(settings.LastListFilePath))
                         {

@@ -207,12 +207,14 @@ namespace 图灵点击器
                 // 验证选择区域
                 if (width >= 5 && height >= 5)
                 {
+                    // 起点和终点都换算为屏幕像素（缩放比例大于100%时与WPF单位不同）
                     Point screenStart = PointToScreen(new Point(left, top));
+                    Point screenEnd = PointToScreen(new Point(left + width, top + height));
                     Rectangle cropRect = new Rectangle(
                         (int)screenStart.X,
                         (int)screenStart.Y,
-                        (int)width,
-                        (int)height);
+                        (int)(screenEnd.X - screenStart.X),
+                        (int)(screenEnd.Y - screenStart.Y));
                     
                     // 处理截图
                     bool captureSucceeded = false;

@@ -195,7 +195,8 @@ namespace 图灵点击器
             int intervalMinutes = GetIntervalMinutes(strategy.RepeatInterval, strategy.RepeatUnit);
             if (intervalMinutes <= 0) return false;
 
-            DateTime baseTime = strategy.UseRepeatStartTime ? strategy.RepeatStartTime : currentTime;
+            // 未指定开始时间时，RepeatStartTime 为保存策略的时间（立即开始）
+            DateTime baseTime = strategy.RepeatStartTime;
 
             TimeSpan timeSinceBase = currentTime - baseTime;
             long totalMinutes = (long)timeSinceBase.TotalMinutes;
@@ -207,7 +208,7 @@ namespace 图灵点击器
             if (shouldTrigger)
             {
                 long cycleIndex = totalMinutes / intervalMinutes;
-                string cycleKey = $"{strategy.Id}_{baseTime:yyyyMMdd}_{cycleIndex}";
+                string cycleKey = $"{strategy.Id}_{baseTime.AddMinutes(cycleIndex * intervalMinutes).Date:yyyyMMdd}_{cycleIndex}";
                 lock (_repeatCycleExecuted)
                 {
                     if (_repeatCycleExecuted.ContainsKey(cycleKey))
@@ -267,9 +268,9 @@ namespace 图灵点击器
                     {
                         return false;
                     }
-                    // 检查是否是同一天执行的（避免在同一天内重复执行）
+                    // 检查是否已在执行时间之后执行过（避免重复执行）
                     if (strategy.LastRunTime.HasValue && 
-                        strategy.LastRunTime.Value.Date == strategy.OneTimeDateTime.Date)
+                        strategy.LastRunTime.Value >= strategy.OneTimeDateTime)
                     {
                         return false;
                     }
@@ -451,7 +452,7 @@ namespace 图灵点击器
                 }
                 else
                 {
-                    baseTime = now;
+                    baseTime = strategy.RepeatStartTime;
                 }
 
                 TimeSpan timeSinceBase = now - baseTime;
@@ -531,10 +532,11 @@ namespace 图灵点击器
 
             ThreadPool.QueueUserWorkItem(_ =>
             {
+                bool succeeded = false;
                 try
                 {
                     var executionTask = _mainWindow.RunScriptFromFile(absoluteScriptPath);
-                    executionTask.Wait(TimeSpan.FromMinutes(30));
+                    succeeded = executionTask.Wait(TimeSpan.FromMinutes(30)) && executionTask.Result;
                 }
                 catch (Exception ex)
                 {
@@ -545,7 +547,7 @@ namespace 图灵点击器
                     Application.Current?.Dispatcher?.BeginInvoke(new Action(() =>
                     {
                         strategy.IsRunning = false;
-                        strategy.LastRunResult = "已完成";
+                        strategy.LastRunResult = succeeded ? "已完成" : "执行失败";
                         strategy.LastRunTime = DateTime.Now;
                         SaveStrategies();
                         lock (_runningLock)
