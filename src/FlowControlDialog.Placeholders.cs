@@ -1,8 +1,6 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Windows;
-using AppProcessStartInfo = System.Diagnostics.ProcessStartInfo;
-using AppProcessWindowStyle = System.Diagnostics.ProcessWindowStyle;
 using WpfColor = System.Windows.Media.Color;
 using WpfRectangle = System.Windows.Shapes.Rectangle;
 using WpfLinearGradientBrush = System.Windows.Media.LinearGradientBrush;

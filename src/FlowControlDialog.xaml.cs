@@ -4,8 +4,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Windows;
-using AppProcessStartInfo = System.Diagnostics.ProcessStartInfo;
-using AppProcessWindowStyle = System.Diagnostics.ProcessWindowStyle;
 using WpfColor = System.Windows.Media.Color;
 using WpfRectangle = System.Windows.Shapes.Rectangle;
 using WpfLinearGradientBrush = System.Windows.Media.LinearGradientBrush;
