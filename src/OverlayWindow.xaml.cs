@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 using System.Windows.Media;
 using Bitmap = System.Drawing.Bitmap;
 using Rectangle = System.Drawing.Rectangle;
@@ -12,7 +11,7 @@ using Screen = System.Windows.Forms.Screen;
 
 namespace 图灵点击器
 {
-    public partial class OverlayWindow : Window, IComponentConnector
+    public partial class OverlayWindow : Window
     {
         private Point _startPoint;
         private bool _isSelecting;
