@@ -227,10 +227,10 @@ namespace 图灵点击器
                     TimeDateTimeGrid.Visibility = TimeDateUseTimeCheckBox.IsChecked.GetValueOrDefault() ? Visibility.Visible : Visibility.Collapsed;
 
                     // 时间段
-                    TimeRangeStartHourTextBox2.Text = _item.TimeRangeStart.Hours.ToString("D2");
-                    TimeRangeStartMinuteTextBox2.Text = _item.TimeRangeStart.Minutes.ToString("D2");
-                    TimeRangeEndHourTextBox2.Text = _item.TimeRangeEnd.Hours.ToString("D2");
-                    TimeRangeEndMinuteTextBox2.Text = _item.TimeRangeEnd.Minutes.ToString("D2");
+                    TimeRangeStartHourTextBox.Text = _item.TimeRangeStart.Hours.ToString("D2");
+                    TimeRangeStartMinuteTextBox.Text = _item.TimeRangeStart.Minutes.ToString("D2");
+                    TimeRangeEndHourTextBox.Text = _item.TimeRangeEnd.Hours.ToString("D2");
+                    TimeRangeEndMinuteTextBox.Text = _item.TimeRangeEnd.Minutes.ToString("D2");
 
                     // 星期几
                     LoadWeekDaysCheckBoxes();
@@ -448,7 +448,7 @@ namespace 图灵点击器
 
             // 先隐藏所有面板
             TimeDateConditionPanel.Visibility = Visibility.Collapsed;
-            TimeRangeConditionPanel2.Visibility = Visibility.Collapsed;
+            TimeRangeConditionPanel.Visibility = Visibility.Collapsed;
             TimeWeekDayConditionPanel.Visibility = Visibility.Collapsed;
             TimeDayOfMonthConditionPanel.Visibility = Visibility.Collapsed;
             TimeDateTimeRangeConditionPanel.Visibility = Visibility.Collapsed;
@@ -460,7 +460,7 @@ namespace 图灵点击器
                     TimeDateConditionPanel.Visibility = Visibility.Visible;
                     break;
                 case "TimeRange":
-                    TimeRangeConditionPanel2.Visibility = Visibility.Visible;
+                    TimeRangeConditionPanel.Visibility = Visibility.Visible;
                     break;
                 case "DayOfWeek":
                     TimeWeekDayConditionPanel.Visibility = Visibility.Visible;
@@ -690,10 +690,10 @@ namespace 图灵点击器
                                 break;
                             case "TimeRange":
                                 _item.ConditionType = ConditionType.TimeRange;
-                                int.TryParse(TimeRangeStartHourTextBox2.Text, out int startH);
-                                int.TryParse(TimeRangeStartMinuteTextBox2.Text, out int startM);
-                                int.TryParse(TimeRangeEndHourTextBox2.Text, out int endH);
-                                int.TryParse(TimeRangeEndMinuteTextBox2.Text, out int endM);
+                                int.TryParse(TimeRangeStartHourTextBox.Text, out int startH);
+                                int.TryParse(TimeRangeStartMinuteTextBox.Text, out int startM);
+                                int.TryParse(TimeRangeEndHourTextBox.Text, out int endH);
+                                int.TryParse(TimeRangeEndMinuteTextBox.Text, out int endM);
                                 _item.TimeRangeStart = new TimeSpan(Math.Max(0, Math.Min(23, startH)), Math.Max(0, Math.Min(59, startM)), 0);
                                 _item.TimeRangeEnd = new TimeSpan(Math.Max(0, Math.Min(23, endH)), Math.Max(0, Math.Min(59, endM)), 0);
                                 _item.UseTimeOfDay = false;

@@ -524,7 +524,7 @@ namespace 图灵点击器
             string type = selectedItem?.Tag.ToString() ?? "";
 
             TimeDateConditionPanel.Visibility = Visibility.Collapsed;
-            TimeRangeConditionPanel2.Visibility = Visibility.Collapsed;
+            TimeRangeConditionPanel.Visibility = Visibility.Collapsed;
             TimeWeekDayConditionPanel.Visibility = Visibility.Collapsed;
             TimeDayOfMonthConditionPanel.Visibility = Visibility.Collapsed;
             TimeDateTimeRangeConditionPanel.Visibility = Visibility.Collapsed;
@@ -536,7 +536,7 @@ namespace 图灵点击器
                     HelpText.Text = "【指定日期】条件满足时执行后续步骤\n\n配合执行模式实现定时任务";
                     break;
                 case "TimeRange":
-                    TimeRangeConditionPanel2.Visibility = Visibility.Visible;
+                    TimeRangeConditionPanel.Visibility = Visibility.Visible;
                     HelpText.Text = "【时间段】每天指定时间段内条件满足\n支持跨天: 22:00 ~ 06:00";
                     break;
                 case "DayOfWeek":
@@ -999,22 +999,22 @@ namespace 图灵点击器
                             break;
 
                         case "TimeRange":
-                            if (!int.TryParse(TimeRangeStartHourTextBox2.Text, out int sh) || sh < 0 || sh > 23)
+                            if (!int.TryParse(TimeRangeStartHourTextBox.Text, out int sh) || sh < 0 || sh > 23)
                             {
                                 System.Windows.MessageBox.Show("请输入有效的开始小时(0-23)", "提示", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
                                 return;
                             }
-                            if (!int.TryParse(TimeRangeStartMinuteTextBox2.Text, out int sm) || sm < 0 || sm > 59)
+                            if (!int.TryParse(TimeRangeStartMinuteTextBox.Text, out int sm) || sm < 0 || sm > 59)
                             {
                                 System.Windows.MessageBox.Show("请输入有效的开始分钟(0-59)", "提示", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
                                 return;
                             }
-                            if (!int.TryParse(TimeRangeEndHourTextBox2.Text, out int eh) || eh < 0 || eh > 23)
+                            if (!int.TryParse(TimeRangeEndHourTextBox.Text, out int eh) || eh < 0 || eh > 23)
                             {
                                 System.Windows.MessageBox.Show("请输入有效的结束小时(0-23)", "提示", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
                                 return;
                             }
-                            if (!int.TryParse(TimeRangeEndMinuteTextBox2.Text, out int em) || em < 0 || em > 59)
+                            if (!int.TryParse(TimeRangeEndMinuteTextBox.Text, out int em) || em < 0 || em > 59)
                             {
                                 System.Windows.MessageBox.Show("请输入有效的结束分钟(0-59)", "提示", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
                                 return;
