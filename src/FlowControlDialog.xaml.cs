@@ -1198,8 +1198,8 @@ namespace 图灵点击器
                     }
 
                     WaitForExit = WaitForExitCheckBox.IsChecked == true;
-                    if (int.TryParse(ExecuteTimeoutTextBox.Text, out int timeout2) && timeout2 >= 0)
-                        ExecuteTimeout = timeout2;
+                    if (int.TryParse(ExecuteTimeoutTextBox.Text, out int executeTimeout) && executeTimeout >= 0)
+                        ExecuteTimeout = executeTimeout;
                     else
                         ExecuteTimeout = 0;
                     break;
