@@ -278,10 +278,8 @@ namespace 图灵点击器
 
                 case StrategyScheduleType.Daily:
                     // 每日执行：检查时间是否匹配
-                    var currentTime1 = currentTime.TimeOfDay;
-                    var dailyTime = strategy.DailyTime;
                     // 比较小时和分钟
-                    return Math.Floor(currentTime1.TotalMinutes) == Math.Floor(dailyTime.TotalMinutes);
+                    return Math.Floor(currentTime.TimeOfDay.TotalMinutes) == Math.Floor(strategy.DailyTime.TotalMinutes);
 
                 case StrategyScheduleType.Weekly:
                     // 每周执行：检查星期和时间是否匹配
@@ -290,9 +288,7 @@ namespace 图灵点击器
                     {
                         return false;
                     }
-                    var currentTime2 = currentTime.TimeOfDay;
-                    var weeklyTime = strategy.WeeklyTime;
-                    return Math.Floor(currentTime2.TotalMinutes) == Math.Floor(weeklyTime.TotalMinutes);
+                    return Math.Floor(currentTime.TimeOfDay.TotalMinutes) == Math.Floor(strategy.WeeklyTime.TotalMinutes);
 
                 case StrategyScheduleType.Monthly:
                     // 每月执行：检查日期和时间是否匹配
@@ -305,9 +301,7 @@ namespace 图灵点击器
                     {
                         return false;
                     }
-                    var currentTime3 = currentTime.TimeOfDay;
-                    var monthlyTime = strategy.MonthlyTime;
-                    return Math.Floor(currentTime3.TotalMinutes) == Math.Floor(monthlyTime.TotalMinutes);
+                    return Math.Floor(currentTime.TimeOfDay.TotalMinutes) == Math.Floor(strategy.MonthlyTime.TotalMinutes);
 
                 case StrategyScheduleType.Yearly:
                     // 每年执行：检查月份、日期和时间是否匹配
@@ -320,9 +314,7 @@ namespace 图灵点击器
                     {
                         return false;
                     }
-                    var currentTime4 = currentTime.TimeOfDay;
-                    var yearlyTime = strategy.YearlyTime;
-                    return Math.Floor(currentTime4.TotalMinutes) == Math.Floor(yearlyTime.TotalMinutes);
+                    return Math.Floor(currentTime.TimeOfDay.TotalMinutes) == Math.Floor(strategy.YearlyTime.TotalMinutes);
 
                 case StrategyScheduleType.Repeat:
                     // 循环执行：根据循环间隔检查是否执行
@@ -459,7 +451,7 @@ namespace 图灵点击器
                 long totalMinutes = (long)timeSinceBase.TotalMinutes;
                 long cycleIndex = totalMinutes / intervalMinutes;
                 DateTime cycleStartTime = baseTime.AddMinutes(cycleIndex * intervalMinutes);
-                string cycleKey = $"{strategy.Id}_{(cycleStartTime).Date:yyyyMMdd}_{cycleIndex}";
+                string cycleKey = $"{strategy.Id}_{cycleStartTime.Date:yyyyMMdd}_{cycleIndex}";
 
                 lock (_repeatCycleExecuted)
                 {
@@ -494,7 +486,7 @@ namespace 图灵点击器
                 var currentMinute = DateTime.Now.ToString("yyyyMMddHHmm");
                 lock (_lastExecutionMinuteKey)
                 {
-                    if (_lastExecutionMinuteKey.TryGetValue(strategy.Id, out var lastDt) && lastDt == currentMinute)
+                    if (_lastExecutionMinuteKey.TryGetValue(strategy.Id, out var lastMinute) && lastMinute == currentMinute)
                     {
                         UpdateStatus($"策略 [{strategy.Name}] 在一分钟内已执行过，跳过");
                         lock (_runningLock)
