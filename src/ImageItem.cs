@@ -15,7 +15,7 @@ namespace 图灵点击器
         #region 私有字段
         private int _index;
         private BitmapImage _thumbnail;
-        private BitmapImage _imageFullPath;
+        private BitmapImage _fullImage;
         private bool _disposed = false;
         private string _imagePath = string.Empty;
         private int _waitTime = 1000;
@@ -1408,13 +1408,13 @@ namespace 图灵点击器
             }
         }
 
-        public BitmapImage ImageFullPath
+        public BitmapImage FullImage
         {
-            get { return _imageFullPath; }
+            get { return _fullImage; }
             set
             {
-                _imageFullPath = value;
-                OnPropertyChanged("ImageFullPath");
+                _fullImage = value;
+                OnPropertyChanged("FullImage");
             }
         }
         #endregion
@@ -1632,7 +1632,7 @@ namespace 图灵点击器
                                                 full.CacheOption = BitmapCacheOption.OnLoad;
                                                 full.EndInit();
                                                 full.Freeze();
-                                                this.ImageFullPath = full;
+                                                this.FullImage = full;
                                             }
                                             return;
                                         }
@@ -1662,7 +1662,7 @@ namespace 图灵点击器
                         full.CacheOption = BitmapCacheOption.OnLoad;
                         full.EndInit();
                         full.Freeze();
-                        this.ImageFullPath = full;
+                        this.FullImage = full;
                     }
                 }
             }
@@ -1696,7 +1696,7 @@ namespace 图灵点击器
         {
             LoadThumbnail();
             OnPropertyChanged("Thumbnail");
-            OnPropertyChanged("ImageFullPath");
+            OnPropertyChanged("FullImage");
             OnPropertyChanged("DisplayName");
             OnPropertyChanged("ExtraFlagsDisplay");
             OnPropertyChanged("HasExtraFlags");
@@ -1713,9 +1713,7 @@ namespace 图灵点击器
 
         protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
-            PropertyChangedEventHandler handler = this.PropertyChanged;
-            if (handler != null)
-                handler(this, new PropertyChangedEventArgs(propertyName));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
         public void Dispose()
@@ -1723,7 +1721,7 @@ namespace 图灵点击器
             if (!_disposed)
             {
                 Thumbnail = null;
-                ImageFullPath = null;
+                FullImage = null;
                 _disposed = true;
                 GC.SuppressFinalize(this);
             }
