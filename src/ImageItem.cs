@@ -45,7 +45,7 @@ namespace 图灵点击器
         private DateTime _lastExecuteDate = DateTime.MinValue;
         private bool _hasExecutedOnce;
 
-        // 超时和新功能字段
+        // 超时、执行文件、网址、按键和结束进程字段
         private int _timeoutMs = 0;
         private string _timeoutJumpTarget = string.Empty;
         private string _executeFilePath = string.Empty;

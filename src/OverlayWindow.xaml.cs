@@ -236,7 +236,7 @@ namespace 图灵点击器
                                 using (Bitmap cropped = _screenCapture.Clone(sourceRect, _screenCapture.PixelFormat))
                                 {
                                     Bitmap finalCapture = new Bitmap(cropped);
-                                    // 使用新的截图回调
+                                    // 交给截图回调
                                     ScreenshotCaptured?.Invoke(finalCapture, new Rectangle(0, 0, cropRect.Width, cropRect.Height));
                                 }
                                 captureSucceeded = true;
@@ -257,7 +257,7 @@ namespace 图灵点击器
                         captureSucceeded = CaptureFromScreenAndReturnSuccess(cropRect);
                     }
 
-                    // 根据权威判据决定是否显示"完成"
+                    // 根据截图是否成功显示提示
                     if (captureSucceeded)
                     {
                         _hasCaptured = true;
@@ -348,7 +348,7 @@ namespace 图灵点击器
                     g.CopyFromScreen(bounds.X, bounds.Y, 0, 0, bounds.Size);
                 }
                 
-                // 使用新的截图回调
+                // 交给截图回调
                 ScreenshotCaptured?.Invoke(capture, new Rectangle(0, 0, bounds.Width, bounds.Height));
 
                 return true;

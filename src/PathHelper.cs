@@ -156,7 +156,7 @@ namespace 图灵点击器
                 if (File.Exists(fullPath))
                     return fullPath;
 
-                // 调试输出【重要】
+                // 调试输出
                 System.Diagnostics.Debug.WriteLine($"文件不存在(所有尝试): {relativePath}");
                 
                 return string.Empty;
