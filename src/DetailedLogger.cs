@@ -96,6 +96,7 @@ namespace 图灵点击器
         private readonly int _totalItems;
         private readonly List<StepLog> _stepLogs;
         private int _currentStepIndex;
+        private StepLog? _currentStep; // 最近开始的步骤（自定义日志不算）
         private string? _detailLogPath;
         private readonly object _lock;
         
@@ -127,6 +128,7 @@ namespace 图灵点击器
                     Detail = detail
                 };
                 _stepLogs.Add(stepLog);
+                _currentStep = stepLog;
             }
         }
         
@@ -137,7 +139,7 @@ namespace 图灵点击器
         {
             lock (_lock)
             {
-                var currentStep = _stepLogs.LastOrDefault();
+                var currentStep = _currentStep;
                 if (currentStep != null)
                 {
                     currentStep.EndTime = DateTime.Now;
@@ -154,7 +156,7 @@ namespace 图灵点击器
         {
             lock (_lock)
             {
-                var currentStep = _stepLogs.LastOrDefault();
+                var currentStep = _currentStep;
                 if (currentStep != null)
                 {
                     currentStep.EndTime = DateTime.Now;
@@ -173,7 +175,7 @@ namespace 图灵点击器
         {
             lock (_lock)
             {
-                var currentStep = _stepLogs.LastOrDefault();
+                var currentStep = _currentStep;
                 if (currentStep != null)
                 {
                     currentStep.EndTime = DateTime.Now;
@@ -190,7 +192,7 @@ namespace 图灵点击器
         {
             lock (_lock)
             {
-                var currentStep = _stepLogs.LastOrDefault();
+                var currentStep = _currentStep;
                 if (currentStep != null)
                 {
                     currentStep.Warning = warningMessage;
@@ -207,7 +209,7 @@ namespace 图灵点击器
             {
                 var customLog = new StepLog
                 {
-                    Index = _stepLogs.Count + 1,
+                    Index = ++_currentStepIndex,
                     Name = message,
                     Type = "INFO",
                     StartTime = DateTime.Now,
@@ -352,6 +354,7 @@ namespace 图灵点击器
                     StepStatus.Success => "✅",
                     StepStatus.Failed => "❌",
                     StepStatus.Skipped => "⏭️",
+                    StepStatus.Warning => "⚠️",
                     _ => "❓"
                 };
                 

@@ -26,10 +26,28 @@ namespace 图灵点击器.Tests
             Assert.Contains($"│ 总步骤数      │ {4,10}", text);
             Assert.Contains($"│ 失败步骤      │ {1,10}", text);
             Assert.Contains($"│ 成功率        │ {"25.0",10}%", text);
+            Assert.Contains("│  4 │ ⚠️ [INFO] 阈值过低", text);
             Assert.Contains("⚠️ 警告: 阈值过低", text);
             Assert.Contains("💥 错误: 未找到图像", text);
             Assert.Contains("【失败步骤汇总】", text);
             Assert.Contains("  [2] 确认.png", text);
+        }
+
+        [Fact]
+        public void CustomLogDuringStepLeavesTheStepToItsOwnResult()
+        {
+            var log = DetailedLogger.StartNewRun("步骤中日志", 2);
+            log.LogStepStart("按钮.png", "图像");
+            log.AddCustomLog("开始查找");
+            log.LogStepFailure("未找到图像");
+            log.LogStepStart("等待: 1000ms", "等待");
+            log.LogStepSuccess();
+
+            var steps = log.Complete("完成").StepLogs;
+
+            Assert.Equal(new[] { 1, 2, 3 }, System.Array.ConvertAll(steps, s => s.Index));
+            Assert.Equal((StepStatus.Failed, "未找到图像"), (steps[0].Status, steps[0].ErrorMessage));
+            Assert.Equal((StepStatus.Success, null), (steps[1].Status, steps[1].ErrorMessage));
         }
 
         [Theory]
