@@ -29,15 +29,16 @@ namespace 图灵点击器
                 {
                     if (_screenshotsDir == null)
                     {
-                        _screenshotsDir = Path.Combine(BaseDirectory, "Screenshots");
+                        string screenshotsDir = Path.Combine(BaseDirectory, "Screenshots");
                         try
                         {
-                            if (!Directory.Exists(_screenshotsDir))
-                                Directory.CreateDirectory(_screenshotsDir);
+                            if (!Directory.Exists(screenshotsDir))
+                                Directory.CreateDirectory(screenshotsDir);
                         }
                         catch
                         {
                         }
+                        _screenshotsDir = screenshotsDir;
                     }
                 }
             }
@@ -55,15 +56,16 @@ namespace 图灵点击器
                 {
                     if (_listsDir == null)
                     {
-                        _listsDir = Path.Combine(BaseDirectory, "Lists");
+                        string listsDir = Path.Combine(BaseDirectory, "Lists");
                         try
                         {
-                            if (!Directory.Exists(_listsDir))
-                                Directory.CreateDirectory(_listsDir);
+                            if (!Directory.Exists(listsDir))
+                                Directory.CreateDirectory(listsDir);
                         }
                         catch
                         {
                         }
+                        _listsDir = listsDir;
                     }
                 }
             }
