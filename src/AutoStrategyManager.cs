@@ -19,6 +19,7 @@ namespace 图灵点击器
         private readonly string _strategiesFilePath;
         private System.Timers.Timer? _schedulerTimer;
         private List<AutoStrategy> _strategies = new List<AutoStrategy>();
+        private readonly object _strategiesLock = new object(); // _strategies 会被整体替换，不能作为锁对象
         private readonly Dictionary<string, string> _lastExecutionMinuteKey = new Dictionary<string, string>();
         private readonly Dictionary<string, DateTime> _repeatCycleExecuted = new Dictionary<string, DateTime>();
         private int _isSchedulerRunning = 0;
@@ -90,7 +91,7 @@ namespace 图灵点击器
                     
                     if (strategies != null)
                     {
-                        lock (_strategies)
+                        lock (_strategiesLock)
                         {
                             _strategies = strategies;
                         }
@@ -118,7 +119,7 @@ namespace 图灵点击器
         {
             try
             {
-                lock (_strategies)
+                lock (_strategiesLock)
                 {
                     var json = JsonSerializer.Serialize(_strategies, _jsonOptions);
                     File.WriteAllText(_strategiesFilePath, json);
@@ -136,7 +137,7 @@ namespace 图灵点击器
         /// </summary>
         public List<AutoStrategy> GetStrategies()
         {
-            lock (_strategies)
+            lock (_strategiesLock)
             {
                 return new List<AutoStrategy>(_strategies);
             }
@@ -147,7 +148,7 @@ namespace 图灵点击器
         /// </summary>
         public void UpdateStrategies(List<AutoStrategy> strategies)
         {
-            lock (_strategies)
+            lock (_strategiesLock)
             {
                 _strategies = strategies;
             }
@@ -348,7 +349,7 @@ namespace 图灵点击器
             {
                 var now = DateTime.Now;
                 List<AutoStrategy> strategiesCopy;
-                lock (_strategies)
+                lock (_strategiesLock)
                 {
                     strategiesCopy = new List<AutoStrategy>(_strategies);
                 }
@@ -621,7 +622,7 @@ namespace 图灵点击器
                 }
                 
                 // 清空策略列表
-                lock (_strategies)
+                lock (_strategiesLock)
                 {
                     _strategies.Clear();
                 }
