@@ -116,7 +116,7 @@ namespace 图灵点击器
         /// 将相对路径转换为绝对路径（用于读取文件）
         /// </summary>
         /// <param name="relativePath">相对路径或绝对路径</param>
-        /// <returns>如果路径无效或文件不存在，返回空字符串</returns>
+        /// <returns>如果路径无效或文件不存在，返回空字符串（客户端目录下已有的文件夹，如执行文件的工作目录，也会转换）</returns>
         public static string ToAbsolutePath(string relativePath)
         {
             if (string.IsNullOrWhiteSpace(relativePath))
@@ -137,8 +137,8 @@ namespace 图灵点击器
                 // 转换为绝对路径
                 string fullPath = Path.Combine(BaseDirectory, relativePath);
 
-                // 验证文件是否存在
-                if (File.Exists(fullPath))
+                // 验证文件（或文件夹）是否存在
+                if (File.Exists(fullPath) || Directory.Exists(fullPath))
                     return fullPath;
 
                 // 如果不在客户端目录下，尝试Screenshots目录
