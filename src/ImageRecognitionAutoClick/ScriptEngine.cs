@@ -323,10 +323,16 @@ namespace 图灵点击器
                         return index + 1;
                     }
                     var targets = item.KillAllInstances ? processes : processes.Take(1).ToArray();
-                    foreach (var process in targets)
-                        process.Kill();
-                    foreach (var process in processes)
-                        process.Dispose();
+                    try
+                    {
+                        foreach (var process in targets)
+                            process.Kill();
+                    }
+                    finally
+                    {
+                        foreach (var process in processes)
+                            process.Dispose();
+                    }
                     _stepMessage = $"已结束 {targets.Length} 个进程";
                     return index + 1;
 
