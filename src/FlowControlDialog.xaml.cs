@@ -390,7 +390,7 @@ namespace 图灵点击器
                 case "ExecuteFile":
                     SelectedItemType = ItemType.ExecuteFile;
                     ExecuteFilePanel.Visibility = Visibility.Visible;
-                    UrlWindowStyleComboBox.SelectedIndex = 0;
+                    ExecuteWindowStyleComboBox.SelectedIndex = 0;
                     HelpText.Text = GetExecuteFileHelpText();
                     // 延迟刷新占位符状态，确保XAML初始化完成后再检查Text值
                     Dispatcher.BeginInvoke(new Action(() =>
