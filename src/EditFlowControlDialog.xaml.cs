@@ -59,7 +59,7 @@ namespace 图灵点击器
             if (url.StartsWith("127.", StringComparison.OrdinalIgnoreCase) ||
                 url.StartsWith("192.168.", StringComparison.OrdinalIgnoreCase) ||
                 url.StartsWith("10.", StringComparison.OrdinalIgnoreCase) ||
-                url.StartsWith("172.", StringComparison.OrdinalIgnoreCase) ||
+                System.Text.RegularExpressions.Regex.IsMatch(url, @"^172\.(1[6-9]|2[0-9]|3[01])\.") ||
                 string.Equals(url, "localhost", StringComparison.OrdinalIgnoreCase) ||
                 url.StartsWith("localhost:", StringComparison.OrdinalIgnoreCase))
             {
