@@ -847,7 +847,7 @@ namespace 图灵点击器
 
                 // 发送按键块
                 case ItemType.SendKeys:
-                    _item.KeysToSend = EditKeysToSendTextBox.Text.Trim();
+                    _item.KeysToSend = EditKeysToSendTextBox.Text;
                     if (int.TryParse(EditKeyDelayTextBox.Text, out int keyDelay) && keyDelay >= 0)
                         _item.KeyDelay = keyDelay;
 

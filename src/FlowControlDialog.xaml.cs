@@ -1233,7 +1233,7 @@ namespace 图灵点击器
                         System.Windows.MessageBox.Show("请输入按键内容或文本", "提示", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
                         return;
                     }
-                    KeysToSend = KeysToSendTextBox.Text.Trim();
+                    KeysToSend = KeysToSendTextBox.Text;
                     if (int.TryParse(KeyDelayTextBox.Text, out int delay) && delay >= 0)
                         KeyDelay = delay;
                     else
