@@ -63,7 +63,7 @@ namespace 图灵点击器
         {
             if (_eventsSubscribed) return;
             
-            Loaded += (s, e) => Focus();
+            Loaded += OverlayWindow_Loaded;
             KeyDown += Window_KeyDown;
             
             _eventsSubscribed = true;
@@ -73,11 +73,13 @@ namespace 图灵点击器
         {
             if (!_eventsSubscribed) return;
             
-            Loaded -= (s, e) => Focus();
+            Loaded -= OverlayWindow_Loaded;
             KeyDown -= Window_KeyDown;
             
             _eventsSubscribed = false;
         }
+
+        private void OverlayWindow_Loaded(object sender, RoutedEventArgs e) => Focus();
 
         private async void CaptureInitialScreenAsync()
         {
@@ -102,6 +104,12 @@ namespace 图灵点击器
                     
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
+                        // 窗口已关闭（如先按了Esc）：资源已清理，直接释放这张截图
+                        if (_disposed)
+                        {
+                            capture.Dispose();
+                            return;
+                        }
                         if (_screenCapture != null)
                         {
                             _screenCapture.Dispose();
