@@ -23,9 +23,10 @@ namespace 图灵点击器
             }
             
             // 初始化重复执行时间范围（默认开始时间为当前时间，结束时间为7天后）
-            RepeatStartDatePicker.SelectedDate = DateTime.Now.Date;
-            RepeatStartHourTextBox.Text = DateTime.Now.Hour.ToString("D2");
-            RepeatStartMinuteTextBox.Text = (DateTime.Now.Minute + 1).ToString("D2");
+            DateTime repeatStart = DateTime.Now.AddMinutes(1);
+            RepeatStartDatePicker.SelectedDate = repeatStart.Date;
+            RepeatStartHourTextBox.Text = repeatStart.Hour.ToString("D2");
+            RepeatStartMinuteTextBox.Text = repeatStart.Minute.ToString("D2");
             RepeatEndDatePicker.SelectedDate = DateTime.Now.AddDays(7).Date;
 
             if (strategy == null)
