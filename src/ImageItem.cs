@@ -172,6 +172,7 @@ namespace 图灵点击器
             {
                 _useTimeOfDay = value;
                 OnPropertyChanged("UseTimeOfDay");
+                OnPropertyChanged("DisplayName");
                 OnPropertyChanged("ExtraFlagsDisplay");
                 OnPropertyChanged("HasExtraFlags");
             }
@@ -767,6 +768,12 @@ namespace 图灵点击器
                 OnPropertyChanged("ItemType");
                 OnPropertyChanged("DisplayName");
                 OnPropertyChanged("ItemTypeDisplay");
+                OnPropertyChanged("ExtraFlagsDisplay");
+                OnPropertyChanged("ExtraFlagsTooltip");
+                OnPropertyChanged("HasExtraFlags");
+                OnPropertyChanged("RowBackgroundColor");
+                if (NeedsThumbnail())
+                    LoadThumbnail();
             }
         }
 
@@ -811,6 +818,7 @@ namespace 图灵点击器
                 _loopType = value;
                 OnPropertyChanged(nameof(LoopType));
                 OnPropertyChanged(nameof(LoopTypeDisplay));
+                OnPropertyChanged(nameof(DisplayName));
                 OnPropertyChanged(nameof(ExtraFlagsDisplay));
                 OnPropertyChanged(nameof(HasExtraFlags));
             }
@@ -838,6 +846,7 @@ namespace 图灵点击器
                 _loopCount = value;
                 OnPropertyChanged(nameof(LoopCount));
                 OnPropertyChanged(nameof(LoopTypeDisplay));
+                OnPropertyChanged(nameof(DisplayName));
                 OnPropertyChanged(nameof(ExtraFlagsDisplay));
                 OnPropertyChanged(nameof(HasExtraFlags));
             }
@@ -864,6 +873,8 @@ namespace 图灵点击器
                 _labelName = value;
                 OnPropertyChanged(nameof(LabelName));
                 OnPropertyChanged(nameof(DisplayName));
+                OnPropertyChanged(nameof(ExtraFlagsDisplay));
+                OnPropertyChanged(nameof(HasExtraFlags));
             }
         }
 
@@ -937,6 +948,8 @@ namespace 图灵点击器
                 _variableValue = value;
                 OnPropertyChanged(nameof(VariableValue));
                 OnPropertyChanged(nameof(DisplayName));
+                OnPropertyChanged(nameof(ExtraFlagsDisplay));
+                OnPropertyChanged(nameof(HasExtraFlags));
             }
         }
 
@@ -947,6 +960,9 @@ namespace 图灵点击器
             {
                 _compareValue = value;
                 OnPropertyChanged(nameof(CompareValue));
+                OnPropertyChanged(nameof(DisplayName));
+                OnPropertyChanged(nameof(ExtraFlagsDisplay));
+                OnPropertyChanged(nameof(HasExtraFlags));
             }
         }
 
@@ -1183,7 +1199,13 @@ namespace 图灵点击器
         public int ExecuteTimeout
         {
             get { return _executeTimeout; }
-            set { _executeTimeout = value; }
+            set
+            {
+                _executeTimeout = value;
+                OnPropertyChanged(nameof(ExecuteTimeout));
+                OnPropertyChanged(nameof(ExtraFlagsDisplay));
+                OnPropertyChanged(nameof(HasExtraFlags));
+            }
         }
 
         public string Url
