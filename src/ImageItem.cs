@@ -1603,6 +1603,9 @@ namespace 图灵点击器
         {
             try
             {
+                // 先清除旧图像：路径为空、文件不存在或无法加载时不再显示上一个文件的图像
+                this.Thumbnail = null;
+                this.FullImage = null;
                 string imagePath = string.Empty;
 
                 if (_itemType == ItemType.Image)
