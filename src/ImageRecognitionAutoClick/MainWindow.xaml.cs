@@ -1767,7 +1767,7 @@ namespace 图灵点击器
                                 newItem.TargetMinute = itemData.TargetMinute;
                                 newItem.UseTimeOfDay = itemData.UseTimeOfDay;
                                 newItem.ExecuteArguments = itemData.ExecuteArguments ?? string.Empty;
-                                if (itemData.ItemType != ItemType.ExecuteFile) // 执行文件的工作目录已在上面转换为绝对路径
+                                if (itemData.ItemType != ItemType.ExecuteFile) // 执行文件的工作目录已在上面清洗
                                     newItem.ExecuteWorkingDir = itemData.ExecuteWorkingDir ?? string.Empty;
                                 newItem.WindowStyle = itemData.WindowStyle;
                                 newItem.WaitForExit = itemData.WaitForExit;
